@@ -289,7 +289,7 @@ internal sealed class AudioClipLibrary
         if (AudioClipLifetime.IsLost(slot.Current))
         {
             bool gateOpen = RecoveryGateOpen(slot.Cue);
-            if (AudioRecoveryPolicy.ShouldAttempt(prepared: true, gateOpen, now, slot.NextRecoveryAt))
+            if (AudioRecoveryPolicy.ShouldAttempt(lost: true, gateOpen, now, slot.NextRecoveryAt))
             {
                 Recover(slot, now);
             }
@@ -455,7 +455,7 @@ internal sealed class AudioClipLibrary
             return;
         }
         // At the cap the displaced clip is kept rather than destroyed.
-        if (!AudioRecoveryPolicy.CanRetire(prepared: true, dispatching: false, _retired.Count))
+        if (!AudioRecoveryPolicy.CanRetire(ownedExternal: true, alreadyLost: false, _retired.Count))
         {
             if (!string.Equals(_lastRetireReport, "retired-full", StringComparison.Ordinal))
             {

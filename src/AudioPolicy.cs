@@ -23,6 +23,10 @@ internal enum AudioReleaseReason
     FeatureDisabled,
     HostDestroyed,
     DownedPriority,
+    Completed,
+    TriggerReused,
+    UserStop,
+    VolumeZero,
 }
 
 internal enum EvacuationPhase

@@ -97,7 +97,7 @@ namespace SelroTra.ReviveVoice
             // while the rescue cue is switched off and needs no rebuilding when it is switched
             // back on.
             var transition = _ledger.Begin(target, reviver, Clock());
-            if (transition.Command == PlaybackCommand.Ignore) return;
+            if (transition.Command == PlaybackCommand.None) return;
             if (!RescueGateOpen)
             {
                 LogInfo($"[REVIVE] rescue cue disabled; reviver={reviverName}; target={targetName}; targetLookup={target}; action=state-only; reason=rescue.disabled.");
@@ -142,7 +142,7 @@ namespace SelroTra.ReviveVoice
                 _graceDeadlines.Remove(target);
             }
             var transition = _ledger.Release(target, reviver, targetIsAlive);
-            if (transition.Command == PlaybackCommand.Ignore) return;
+            if (transition.Command == PlaybackCommand.None) return;
             var cause = RescueInterruptPolicy.FromRelease(targetIsAlive);
             // A cancelled attempt stops its audio only after the grace window, so a quick re-grab
             // does not cut the clip; other causes only release the attempt state here.
@@ -274,7 +274,7 @@ namespace SelroTra.ReviveVoice
                 double elapsed = now - existing.StartedAt;
                 // The restart guard keeps a clip that started moments ago, so repeated landing
                 // events do not stutter the line.
-                if (FallRestartPolicy.ShouldKeepExisting(hasLiveSource: true, IsFinished(existing, now), elapsedSeconds: elapsed))
+                if (FallRestartPolicy.ShouldKeepExisting(hasSource: true, IsFinished(existing, now), elapsedSinceStart: elapsed))
                 {
                     LogInfo($"[FALL] started; player={playerName}; targetLookup={target}; action=keep-current-clip; reason=restart-guard; since-start={elapsed:0.000}s; guard={0.25:0.00}s.");
                     return SourceStart.Kept;
@@ -960,7 +960,7 @@ namespace SelroTra.ReviveVoice
             StopFallExtraRoute("teardown");
             // Ledgers, deferrals, cooldowns and the extra route are reset even when clips are
             // retained, so only the sounds already playing survive a retained release.
-            if (AudioRetentionPolicy.OnRelease(reason) == AudioRetention.Retain)
+            if (AudioRetentionPolicy.OnRelease(reason) == AudioRetention.KeepPlaying)
             {
                 LogInfo($"[HOST] audio retained; reason={Describe(reason)}; action=keep-current-clips.");
                 return;

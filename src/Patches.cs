@@ -9,7 +9,7 @@ namespace SelroTra.ReviveVoice;
 
 // Patch targets resolve by name; a missing method is a startup failure instead of an unpatched
 // live method.
-internal static class RevivePatchTargets
+internal static partial class RevivePatchTargets
 {
     /// <summary>
     /// Runs as an iterator, so the lookup and any MissingMethodException happen only when Harmony

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace SelroTra.ReviveVoice;
 
-internal static class ReviveAudioAsset
+internal static partial class ReviveAudioAsset
 {
     private const string ResourceName = "ReviveVoice.Audio.revive-voice.wav";
 

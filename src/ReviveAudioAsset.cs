@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace SelroTra.ReviveVoice;
 
-internal static class ReviveAudioAsset
+internal static partial class ReviveAudioAsset
 {
     /// <summary>
     /// Manifest resource names are built from the root namespace, the folder path and the file

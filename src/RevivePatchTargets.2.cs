@@ -10,7 +10,7 @@ namespace SelroTra.ReviveVoice;
 /// Resolves Harmony targets by name so one prefix covers every generated overload variant named
 /// prefix or prefix_suffix.
 /// </summary>
-internal static class RevivePatchTargets
+internal static partial class RevivePatchTargets
 {
     internal static IEnumerable<MethodInfo> Methods(Type type, params string[] namePrefixes)
     {

@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using BepInEx;
+using Player;
+using SelroTra.ReviveVoice;
+using SNetwork;
+using UnityEngine;
+using Xunit;
+
+namespace ReviveVoice.Tests;
+
+/// <summary>
+/// Does the loader's part once for the run: Paths at a temp folder, new Plugin(), Load(). The
+/// plugin's state is static, so every test shares this load and runs in one collection.
+/// </summary>
+public sealed class GameFixture
+{
+    private static readonly LogCapture Capture = new();
+
+    public GameFixture()
+    {
+        Root = Path.Combine(Path.GetTempPath(), "revivevoice-tests-" + Guid.NewGuid().ToString("N"));
+        Paths.PluginPath = Path.Combine(Root, "BepInEx", "plugins");
+        Paths.ConfigPath = Path.Combine(Root, "BepInEx", "config");
+        Directory.CreateDirectory(Paths.PluginPath);
+        Directory.CreateDirectory(Paths.ConfigPath);
+        Console.SetOut(Capture);
+        Plugin = new Plugin();
+        Plugin.Load();
+        LoadLog = Capture.Since(0);
+        HostAtLoad = UnityEngine.Object.FindObjectsOfType<ReviveAudioHost>().Length > 0
+            ? UnityEngine.Object.FindObjectsOfType<ReviveAudioHost>()[0]
+            : null;
+        var mark = Mark;
+        PlayerLoop.RunFrame(0.02f);
+        FirstFrameLog = Capture.Since(mark);
+    }
+
+    public string Root { get; }
+    public Plugin Plugin { get; }
+    public string LoadLog { get; }
+    public ReviveAudioHost HostAtLoad { get; }
+    public string FirstFrameLog { get; }
+
+    public int Mark => Capture.Length;
+
+    public string LogSince(int mark) => Capture.Since(mark);
+
+    /// <summary>Runs engine frames of 20 ms for the given game time.</summary>
+    public void Run(double seconds)
+    {
+        for (var elapsed = 0.0; elapsed < seconds - 1e-6; elapsed += 0.02) PlayerLoop.RunFrame(0.02f);
+    }
+
+    private static ulong _nextLookup = 1000;
+    private static int _nextSlot = 10;
+
+    /// <summary>A player of its own: a fresh lookup and slot, so tests never share bookkeeping.</summary>
+    public PlayerAgent Player(string name, bool local = false)
+    {
+        var agent = new GameObject(name).AddComponent<PlayerAgent>();
+        agent.Owner = new SNet_Player(++_nextLookup, name);
+        agent.PlayerSlotIndex = ++_nextSlot;
+        agent.IsLocallyOwned = local;
+        return agent;
+    }
+
+    /// <summary>The engine sources now playing, with the clip each plays.</summary>
+    public static List<AudioSource> Playing()
+    {
+        var playing = new List<AudioSource>();
+        var sources = UnityEngine.Object.FindObjectsOfType<AudioSource>();
+        for (var i = 0; i < sources.Length; i++)
+        {
+            if (sources[i].isPlaying) playing.Add(sources[i]);
+        }
+        return playing;
+    }
+
+    private sealed class LogCapture : TextWriter
+    {
+        private readonly StringBuilder _text = new();
+        private readonly TextWriter _console = Console.Out;
+
+        public override Encoding Encoding => Encoding.UTF8;
+
+        public int Length { get { lock (_text) return _text.Length; } }
+
+        public string Since(int mark) { lock (_text) return _text.ToString(mark, _text.Length - mark); }
+
+        public override void Write(char value) { lock (_text) _text.Append(value); }
+
+        public override void Write(string value) { lock (_text) _text.Append(value); }
+
+        public override void WriteLine(string value) { lock (_text) _text.Append(value).Append('\n'); }
+    }
+}
+
+[CollectionDefinition("game", DisableParallelization = true)]
+public sealed class GameCollection : ICollectionFixture<GameFixture>
+{
+}
