@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using BepInEx;
+using BepInEx.Configuration;
 using Player;
 using SelroTra.ReviveVoice;
 using SNetwork;
@@ -36,7 +37,11 @@ public sealed class GameFixture
         var mark = Mark;
         PlayerLoop.RunFrame(0.02f);
         FirstFrameLog = Capture.Since(mark);
+        Local = Player("Local", local: true);
     }
+
+    /// <summary>The one locally owned player of the run.</summary>
+    public PlayerAgent Local { get; }
 
     public string Root { get; }
     public Plugin Plugin { get; }
@@ -45,6 +50,9 @@ public sealed class GameFixture
     public string FirstFrameLog { get; }
 
     public int Mark => Capture.Length;
+
+    /// <summary>The plugin's own entry of a setting, to change at run time.</summary>
+    public ConfigEntry<T> Setting<T>(string section, string key) => Plugin.Config.Bind(section, key, default(T), "");
 
     public string LogSince(int mark) => Capture.Since(mark);
 
@@ -67,17 +75,20 @@ public sealed class GameFixture
         return agent;
     }
 
-    /// <summary>The engine sources now playing, with the clip each plays.</summary>
-    public static List<AudioSource> Playing()
+    /// <summary>The engine sources now playing a clip whose name starts with the given one.</summary>
+    public static List<AudioSource> Playing(string clipName)
     {
         var playing = new List<AudioSource>();
         var sources = UnityEngine.Object.FindObjectsOfType<AudioSource>();
         for (var i = 0; i < sources.Length; i++)
         {
-            if (sources[i].isPlaying) playing.Add(sources[i]);
+            if (sources[i].isPlaying && sources[i].clip.name.StartsWith(clipName, StringComparison.Ordinal)) playing.Add(sources[i]);
         }
         return playing;
     }
+
+    /// <summary>Lets every clip that an earlier test started end and be reaped.</summary>
+    public void Settle() => Run(1.6);
 
     private sealed class LogCapture : TextWriter
     {
