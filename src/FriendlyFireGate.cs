@@ -354,7 +354,7 @@ internal static class FriendlyFireGate
 
     private static string DescribeSource(string entry)
     {
-        if (entry != null && entry.StartsWith("api-", StringComparison.Ordinal))
+        if (entry != null && (entry == FriendlyFirePolicy.EntryApi || entry.StartsWith("api-", StringComparison.Ordinal)))
         {
             return "api-without-attacker";
         }
