@@ -16,7 +16,7 @@ namespace ReviveVoice.Tests;
 /// Does the loader's part once for the run: Paths at a temp folder, new Plugin(), Load(). The
 /// plugin's state is static, so every test shares this load and runs in one collection.
 /// </summary>
-public sealed class GameFixture
+public sealed class GameFixture : IDisposable
 {
     private static readonly LogCapture Capture = new();
 
@@ -27,6 +27,12 @@ public sealed class GameFixture
         Paths.ConfigPath = Path.Combine(Root, "BepInEx", "config");
         Directory.CreateDirectory(Paths.PluginPath);
         Directory.CreateDirectory(Paths.ConfigPath);
+        // A user's custom rescue file, present at load, named by a path relative to the DLL.
+        CustomFolder = "custom-" + Guid.NewGuid().ToString("N");
+        CustomRescue = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), CustomFolder, "rescue.wav");
+        Wav.Write(CustomRescue, seconds: 0.9);
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, "SelroTra.ReviveVoice.cfg"),
+            "[Rescue]\n# relative to the plugin DLL\nFile = " + CustomFolder + "/rescue.wav\n");
         Console.SetOut(Capture);
         Plugin = new Plugin();
         Plugin.Load();
@@ -40,10 +46,18 @@ public sealed class GameFixture
         Local = Player("Local", local: true);
     }
 
+    public void Dispose()
+    {
+        Directory.Delete(Path.GetDirectoryName(CustomRescue), true);
+        Directory.Delete(Root, true);
+    }
+
     /// <summary>The one locally owned player of the run.</summary>
     public PlayerAgent Local { get; }
 
     public string Root { get; }
+    public string CustomFolder { get; }
+    public string CustomRescue { get; }
     public Plugin Plugin { get; }
     public string LoadLog { get; }
     public ReviveAudioHost HostAtLoad { get; }

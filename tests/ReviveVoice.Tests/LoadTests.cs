@@ -24,7 +24,8 @@ public sealed class LoadTests
             Assert.True(attached > 0, receipt.Groups[1].Value + " has no patch attached");
         }
 
-        Assert.Matches(@"cues=rescue=1\.00\(embedded\), downed=1\.00\(embedded\), fall=1\.00\(embedded\), friendly-fire=3\(embedded\)", log);
+        Assert.DoesNotContain("resource load failed", log);
+        Assert.Contains("cues=rescue=0.90(file), downed=1.00(embedded), fall=1.00(embedded), friendly-fire=3(embedded)", log);
         Assert.Contains("friendly-fire lines=3", log);
 
         Assert.NotNull(_game.HostAtLoad);
