@@ -26,20 +26,12 @@ public sealed class CustomAudioTests
         return after.Count == 1 ? after[0] : null;
     }
 
-    private void Rescue(PlayerAgent target, PlayerAgent reviver)
-    {
-        var state = new Interact_Revive.pPlayerReviveState { State = true };
-        state.TargetPlayer.Set(target);
-        state.SourcePlayer.Set(reviver);
-        new Interact_Revive().SyncReviverState(state);
-    }
-
     [Fact]
     public void ACustomFilePresentAtLoadIsUsedForTheNextRescue()
     {
         Assert.Contains($"[AUDIO] loaded; cue=rescue; path={_game.CustomRescue}; duration=0.90s; action=use-custom-file;", _game.LoadLog);
 
-        Rescue(_game.Player("Downed"), _game.Player("Rescuer"));
+        _game.Reviving(_game.Player("Downed"), _game.Player("Rescuer"), true);
 
         Assert.Equal(0.9f, Assert.Single(GameFixture.Playing("ReviveVoice.Rescue")).clip.length, 3);
     }
@@ -80,7 +72,7 @@ public sealed class CustomAudioTests
     public void TheMasterSwitchStopsEverySourceAtTheNextFrameAndHoldsNewCues()
     {
         var enabled = _game.Setting<bool>("General", "Enabled");
-        Rescue(_game.Player("Downed"), _game.Player("Rescuer"));
+        _game.Reviving(_game.Player("Downed"), _game.Player("Rescuer"), true);
         GoDown();
         _game.Player("Victim").Damage.BulletDamage(3f, _game.Player("Shooter"));
         Assert.Equal(3, GameFixture.Playing("ReviveVoice.").Count);
@@ -143,7 +135,7 @@ public sealed class CustomAudioTests
     {
         var mark = _game.Mark;
         Object.Destroy(GoDown().clip);
-        Rescue(_game.Player("Downed"), _game.Player("Rescuer"));
+        _game.Reviving(_game.Player("Downed"), _game.Player("Rescuer"), true);
         Object.Destroy(Assert.Single(GameFixture.Playing("ReviveVoice.Rescue")).clip);
         _game.Run(1.1);
 
@@ -166,13 +158,7 @@ public sealed class CustomAudioTests
             GameStateManager.DoChangeState(eGameStateName.InLevel);
             Assert.Contains("[FALL] cue ledger reset at a level boundary; was-in-level=false; in-level=true;", _game.LogSince(mark));
 
-            local.transform.position = new Vector3 { y = 8f };
-            var fall = new PLOC_Fall { m_owner = local };
-            fall.Enter();
-            local.transform.position = new Vector3 { y = 0f };
-            local.Locomotion.m_lastStateEnum = PLOC_State.Fall;
-            local.Locomotion.m_currentStateEnum = PLOC_State.Stand;
-            fall.Exit();
+            _game.Land(local, 8f);
             Assert.NotEmpty(GameFixture.Playing("ReviveVoice.Fall"));
         }
         finally

@@ -18,22 +18,6 @@ public sealed class FallTests
         _game.Settle();
     }
 
-    /// <summary>A fall from the given height, as the game runs it: Enter, time in the air, the
-    /// locomotion pair reading fall then stand, and Exit, which charges the fall damage.</summary>
-    private void Land(PlayerAgent player, float height)
-    {
-        player.transform.position = new Vector3 { y = height };
-        player.Locomotion.m_lastStateEnum = PLOC_State.Stand;
-        player.Locomotion.m_currentStateEnum = PLOC_State.Fall;
-        var fall = new PLOC_Fall { m_owner = player };
-        fall.Enter();
-        _game.Run(0.6);
-        player.transform.position = new Vector3 { y = 0f };
-        player.Locomotion.m_lastStateEnum = PLOC_State.Fall;
-        player.Locomotion.m_currentStateEnum = PLOC_State.Stand;
-        fall.Exit();
-    }
-
     /// <summary>Says a native landing grunt for the player; true when the game said it.</summary>
     private static bool Grunt(PlayerAgent player, uint eventId)
     {
@@ -51,7 +35,7 @@ public sealed class FallTests
         listener.transform.position = new Vector3 { x = 3f, y = 1.5f, z = -2f };
         var mark = _game.Mark;
 
-        Land(local, 8f);
+        _game.Land(local, 8f);
         var gruntSaid = Grunt(local, EVENTS.PLAY_FALLDAMAGEGRUNT01_1A);
 
         var playing = GameFixture.Playing(FallClip);
@@ -71,7 +55,7 @@ public sealed class FallTests
         _game.Setting<bool>("Audio", "FallExtraRoute").Value = false;
         try
         {
-            Land(local, 8f);
+            _game.Land(local, 8f);
             Assert.Single(GameFixture.Playing(FallClip));
         }
         finally
@@ -87,7 +71,7 @@ public sealed class FallTests
         var remote = _game.Player("Remote");
         var mark = _game.Mark;
 
-        Land(remote, 8f);
+        _game.Land(remote, 8f);
 
         Assert.Empty(GameFixture.Playing(FallClip));
         Assert.True(Grunt(remote, EVENTS.PLAY_FALLDAMAGEGRUNT01_2B));
@@ -99,7 +83,7 @@ public sealed class FallTests
     {
         var local = _game.Local;
         var mark = _game.Mark;
-        Land(local, 8f);
+        _game.Land(local, 8f);
         var source = GameFixture.Playing(FallClip).Single(s => s.spatialBlend == 0f);
 
         local.Damage.ReceiveFallDamage(new pMiniDamageData { damage = new SNetwork.UFloat16 { internalValue = 0x4800 } });
@@ -117,7 +101,7 @@ public sealed class FallTests
         var local = _game.Local;
         var downed = new PLOC_Downed { m_owner = local };
         var mark = _game.Mark;
-        Land(local, 8f);
+        _game.Land(local, 8f);
         Assert.NotEmpty(GameFixture.Playing(FallClip));
 
         downed.Enter();
@@ -125,7 +109,7 @@ public sealed class FallTests
         _game.Run(0.5);
         try
         {
-            Land(local, 8f);
+            _game.Land(local, 8f);
             Assert.Empty(GameFixture.Playing(FallClip));
             var log = _game.LogSince(mark);
             Assert.Contains("[FALL] yielded to the downed state; player=Local;", log);
@@ -145,7 +129,7 @@ public sealed class FallTests
         _game.Setting<bool>("Fall", "Enabled").Value = false;
         try
         {
-            Land(local, 8f);
+            _game.Land(local, 8f);
             Assert.Empty(GameFixture.Playing(FallClip));
             Assert.True(Grunt(local, EVENTS.PLAY_FALLDAMAGEGRUNT01_3A));
             Assert.Contains("player=Local; targetLookup=" + local.Owner.Lookup + "; action=none; reason=fall-disabled.", _game.LogSince(mark));

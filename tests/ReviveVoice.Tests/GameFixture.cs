@@ -89,6 +89,31 @@ public sealed class GameFixture : IDisposable
         return agent;
     }
 
+    /// <summary>A rescue state packet, as the game syncs it; a null player is left unresolved.</summary>
+    public void Reviving(PlayerAgent target, PlayerAgent reviver, bool active)
+    {
+        var state = new Interact_Revive.pPlayerReviveState { State = active };
+        if (target != null) state.TargetPlayer.Set(target);
+        if (reviver != null) state.SourcePlayer.Set(reviver);
+        new Interact_Revive().SyncReviverState(state);
+    }
+
+    /// <summary>A fall from the given height, as the game runs it: Enter, time in the air, the
+    /// locomotion pair reading fall then stand, and Exit, which charges the fall damage.</summary>
+    public void Land(PlayerAgent player, float height)
+    {
+        player.transform.position = new Vector3 { y = height };
+        player.Locomotion.m_lastStateEnum = PLOC_State.Stand;
+        player.Locomotion.m_currentStateEnum = PLOC_State.Fall;
+        var fall = new PLOC_Fall { m_owner = player };
+        fall.Enter();
+        Run(0.6);
+        player.transform.position = new Vector3 { y = 0f };
+        player.Locomotion.m_lastStateEnum = PLOC_State.Fall;
+        player.Locomotion.m_currentStateEnum = PLOC_State.Stand;
+        fall.Exit();
+    }
+
     /// <summary>The engine sources now playing a clip whose name starts with the given one.</summary>
     public static List<AudioSource> Playing(string clipName)
     {

@@ -11,20 +11,11 @@ public sealed class RescueAndDownedTests
     private const string RescueClip = "ReviveVoice.Rescue";
     private const string DownedClip = "ReviveVoice.Downed";
     private readonly GameFixture _game;
-    private readonly Interact_Revive _revive = new();
 
     public RescueAndDownedTests(GameFixture game)
     {
         _game = game;
         _game.Settle();
-    }
-
-    private void Reviving(PlayerAgent target, PlayerAgent reviver, bool active)
-    {
-        var state = new Interact_Revive.pPlayerReviveState { State = active };
-        if (target != null) state.TargetPlayer.Set(target);
-        if (reviver != null) state.SourcePlayer.Set(reviver);
-        _revive.SyncReviverState(state);
     }
 
     private (PlayerAgent Target, PlayerAgent Reviver, PLOC_Downed Downed) DownedPair()
@@ -40,15 +31,15 @@ public sealed class RescueAndDownedTests
         var (target, reviver, downed) = DownedPair();
         var mark = _game.Mark;
 
-        Reviving(target, reviver, true);
+        _game.Reviving(target, reviver, true);
         var source = Assert.Single(GameFixture.Playing(RescueClip));
         Assert.Contains($"[REVIVE] started; reviver=Rescuer; target=Downed; replicated=true; action=play-new-clip.", _game.LogSince(mark));
 
-        Reviving(target, reviver, true);
+        _game.Reviving(target, reviver, true);
         Assert.Same(source, Assert.Single(GameFixture.Playing(RescueClip)));
 
         target.m_alive = true;
-        Reviving(target, reviver, false);
+        _game.Reviving(target, reviver, false);
         downed.OnPlayerRevived();
         _game.Run(0.6);
         Assert.True(source.isPlaying);
@@ -61,8 +52,8 @@ public sealed class RescueAndDownedTests
     public void CancelledAttemptStopsOnlyAfterTheGraceAndAResumeInsideItKeepsTheClip()
     {
         var (target, reviver, _) = DownedPair();
-        Reviving(target, reviver, true);
-        Reviving(target, reviver, false);
+        _game.Reviving(target, reviver, true);
+        _game.Reviving(target, reviver, false);
         _game.Run(0.3);
         var source = Assert.Single(GameFixture.Playing(RescueClip));
         _game.Run(0.1);
@@ -70,11 +61,11 @@ public sealed class RescueAndDownedTests
         Assert.Empty(GameFixture.Playing(RescueClip));
 
         var (other, otherReviver, _) = DownedPair();
-        Reviving(other, otherReviver, true);
+        _game.Reviving(other, otherReviver, true);
         var resumed = Assert.Single(GameFixture.Playing(RescueClip));
-        Reviving(other, otherReviver, false);
+        _game.Reviving(other, otherReviver, false);
         _game.Run(0.2);
-        Reviving(other, otherReviver, true);
+        _game.Reviving(other, otherReviver, true);
         _game.Run(0.4);
         Assert.Same(resumed, Assert.Single(GameFixture.Playing(RescueClip)));
     }
@@ -84,8 +75,8 @@ public sealed class RescueAndDownedTests
     {
         var (target, reviver, downed) = DownedPair();
         var mark = _game.Mark;
-        Reviving(target, reviver, true);
-        Reviving(target, reviver, false);
+        _game.Reviving(target, reviver, true);
+        _game.Reviving(target, reviver, false);
         _game.Run(0.1);
         downed.OnPlayerRevived();
         _game.Run(0.4);
@@ -100,10 +91,10 @@ public sealed class RescueAndDownedTests
         var (target, reviver, _) = DownedPair();
         var second = _game.Player("Second");
         var mark = _game.Mark;
-        Reviving(target, reviver, true);
+        _game.Reviving(target, reviver, true);
         var source = Assert.Single(GameFixture.Playing(RescueClip));
 
-        Reviving(target, second, true);
+        _game.Reviving(target, second, true);
 
         var log = _game.LogSince(mark);
         Assert.Contains($"[REVIVE] rescuer changed; reviver=Second; target=Downed; previousReviver={reviver.Owner.Lookup}; action=follow-new-attempt.", log);
@@ -115,15 +106,15 @@ public sealed class RescueAndDownedTests
     public void AnAttemptNotRenewedExpiresAfterTwentySecondsSoTheNextBeginPlaysAgain()
     {
         var (target, reviver, _) = DownedPair();
-        Reviving(target, reviver, true);
+        _game.Reviving(target, reviver, true);
         _game.Run(19.5);
         var mark = _game.Mark;
-        Reviving(target, reviver, true);
+        _game.Reviving(target, reviver, true);
         Assert.Empty(GameFixture.Playing(RescueClip));
 
         _game.Run(20.1);
         Assert.Contains($"[REVIVE] attempt expired; targetLookup={target.Owner.Lookup}", _game.LogSince(mark));
-        Reviving(target, reviver, true);
+        _game.Reviving(target, reviver, true);
         Assert.Single(GameFixture.Playing(RescueClip));
     }
 
@@ -132,17 +123,17 @@ public sealed class RescueAndDownedTests
     {
         var (target, reviver, _) = DownedPair();
         var mark = _game.Mark;
-        Reviving(target, null, true);
+        _game.Reviving(target, null, true);
         Assert.Empty(GameFixture.Playing(RescueClip));
         Assert.Contains("[DIAG] revive state could not resolve its players (target=True, reviver=False, active=True)", _game.LogSince(mark));
 
         _game.Setting<bool>("Rescue", "Enabled").Value = false;
         try
         {
-            Reviving(target, reviver, true);
+            _game.Reviving(target, reviver, true);
             Assert.Empty(GameFixture.Playing(RescueClip));
             target.m_alive = true;
-            Reviving(target, reviver, false);
+            _game.Reviving(target, reviver, false);
             var log = _game.LogSince(mark);
             Assert.Contains("[REVIVE] rescue cue disabled; reviver=Rescuer", log);
             Assert.Contains($"[REVIVE] success; targetLookup={target.Owner.Lookup}; action=attempt-released", log);
