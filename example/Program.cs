@@ -6,6 +6,7 @@ using System.IO;
 using AK;
 using BepInEx;
 using ChainedPuzzles;
+using GameData;
 using Player;
 using SelroTra.ReviveVoice;
 using SNetwork;
@@ -39,6 +40,10 @@ Step("a level with the local player and one teammate");
 GameStateManager.DoChangeState(eGameStateName.InLevel);
 var me = Join("Local", 76561190000000001UL, 0, local: true);
 var mate = Join("Teammate", 76561190000000002UL, 1, local: false);
+var music = new MusicMachine();
+MusicManager.Machine = music;
+new MUS_Base(music, MUS_State.Exploration).m_dataBlock.m_EventsOnEnter.Add(new MusicEventData { eventName = "play_level_music" });
+music.ChangeState(MUS_State.Exploration);
 Frames(0.5);
 
 Step("the teammate goes down");
