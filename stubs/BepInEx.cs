@@ -38,15 +38,15 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        private readonly string _sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) => _sourceName = sourceName;
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
 
-        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{_sourceName}] {data}");
     }
 }
 
@@ -79,13 +79,9 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-        {
-            Description = description;
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) =>
             AcceptableValues = acceptableValues;
-        }
 
-        public string Description { get; }
         internal AcceptableValueBase AcceptableValues { get; }
     }
 
