@@ -78,7 +78,7 @@ public class Object : Il2CppObjectBase
         var found = new List<T>();
         foreach (var obj in Live)
         {
-            if (obj is T match && !obj._destroyed) found.Add(match);
+            if (obj is T match) found.Add(match);
         }
         return new Il2CppArrayBase<T>(found.ToArray());
     }

@@ -28,18 +28,17 @@ public sealed class GameFixture : IDisposable
         Directory.CreateDirectory(Paths.PluginPath);
         Directory.CreateDirectory(Paths.ConfigPath);
         // A user's custom rescue file, present at load, named by a path relative to the DLL.
-        CustomFolder = "custom-" + Guid.NewGuid().ToString("N");
-        CustomRescue = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), CustomFolder, "rescue.wav");
+        var customFolder = "custom-" + Guid.NewGuid().ToString("N");
+        CustomRescue = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), customFolder, "rescue.wav");
         Wav.Write(CustomRescue, seconds: 0.9);
         File.WriteAllText(Path.Combine(Paths.ConfigPath, "SelroTra.ReviveVoice.cfg"),
-            "[Rescue]\n# relative to the plugin DLL\nFile = " + CustomFolder + "/rescue.wav\n");
+            "[Rescue]\n# relative to the plugin DLL\nFile = " + customFolder + "/rescue.wav\n");
         Console.SetOut(Capture);
         Plugin = new Plugin();
         Plugin.Load();
         LoadLog = Capture.Since(0);
-        HostAtLoad = UnityEngine.Object.FindObjectsOfType<ReviveAudioHost>().Length > 0
-            ? UnityEngine.Object.FindObjectsOfType<ReviveAudioHost>()[0]
-            : null;
+        var hosts = UnityEngine.Object.FindObjectsOfType<ReviveAudioHost>();
+        HostAtLoad = hosts.Length > 0 ? hosts[0] : null;
         var mark = Mark;
         PlayerLoop.RunFrame(0.02f);
         FirstFrameLog = Capture.Since(mark);
@@ -56,7 +55,6 @@ public sealed class GameFixture : IDisposable
     public PlayerAgent Local { get; }
 
     public string Root { get; }
-    public string CustomFolder { get; }
     public string CustomRescue { get; }
     public Plugin Plugin { get; }
     public string LoadLog { get; }
@@ -132,8 +130,6 @@ public sealed class GameFixture : IDisposable
     private sealed class LogCapture : TextWriter
     {
         private readonly StringBuilder _text = new();
-        private readonly TextWriter _console = Console.Out;
-
         public override Encoding Encoding => Encoding.UTF8;
 
         public int Length { get { lock (_text) return _text.Length; } }

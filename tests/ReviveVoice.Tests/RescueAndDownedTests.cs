@@ -1,6 +1,5 @@
 using AK;
 using Player;
-using SelroTra.ReviveVoice;
 using Xunit;
 
 namespace ReviveVoice.Tests;
