@@ -375,9 +375,10 @@ internal sealed class AudioClipLibrary
             }
         }
 
-        // The lost clip is not retired, since there is nothing left to destroy. Clearing the
-        // snapshot means the custom file is no longer recorded as the loaded source.
-        AudioClip rebuilt = ReloadEmbedded(slot);
+        // The lost clip is not retired, since there is nothing left to destroy. An embedded clip
+        // that is still alive is reused rather than rebuilt. Clearing the snapshot means the
+        // custom file is no longer recorded as the loaded source.
+        AudioClip rebuilt = AudioClipLifetime.IsLost(slot.Embedded) ? ReloadEmbedded(slot) : slot.Embedded;
         if (rebuilt != null)
         {
             slot.Embedded = rebuilt;

@@ -270,7 +270,7 @@ internal sealed class FallCueLedger
         if (jumpInstance) {
             return false;
         }
-        return !IsDowned(target, now);
+        return !IsDowned(target, now) && !FallCuePolicy.IsDuplicateHit(now, state.LastCueAt);
     }
 
     private FallCueOutcome AcceptCue(ulong target, double now, string reason)

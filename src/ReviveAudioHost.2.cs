@@ -137,6 +137,10 @@ public sealed class ReviveAudioHost : MonoBehaviour
         if (_clip == null) { if (!_warnedPlayback) { _warnedPlayback = true; Plugin.Instance?.Log.LogError("Revive voice playback skipped: this host has no embedded clip."); } return; }
         try
         {
+            // A clip kept from a cancelled stop plays on, so a resumed revive is not cut; a
+            // finished one is destroyed before the new source replaces it.
+            if (_active.TryGetValue(target, out var running) && running != null && running.isPlaying) return;
+            StopSource(target);
             // A new revive of the same target cuts its earlier tail so two voices never overlap.
             StopFinishingFor(target);
             var source = gameObject.AddComponent<AudioSource>();
