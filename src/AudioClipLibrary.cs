@@ -212,8 +212,8 @@ internal sealed class AudioClipLibrary
         // Polling continues without hot reload, every 2 seconds, because lost clips must still be
         // recovered.
         double interval = hotReload
-            ? HotReloadPolicy.PollInterval(Plugin.HotReloadPollSeconds != null ? Plugin.HotReloadPollSeconds.Value : 1.0)
-            : 2.0;
+            ? HotReloadPolicy.PollInterval(Plugin.HotReloadPollSeconds != null ? Plugin.HotReloadPollSeconds.Value : HotReloadPolicy.DefaultPollSeconds)
+            : AudioRecoveryPolicy.PollSecondsWhenHotReloadOff;
         if (!HotReloadPolicy.ShouldPoll(now, _nextPollAt))
         {
             return;
@@ -461,7 +461,7 @@ internal sealed class AudioClipLibrary
             if (!string.Equals(_lastRetireReport, "retired-full", StringComparison.Ordinal))
             {
                 _lastRetireReport = "retired-full";
-                _log?.LogWarning($"[AUDIO] retired clip queue is full ({32}); the replaced clip is kept alive rather than destroyed while possibly playing.");
+                _log?.LogWarning($"[AUDIO] retired clip queue is full ({AudioRecoveryPolicy.MaxRetiredClips}); the replaced clip is kept alive rather than destroyed while possibly playing.");
             }
             return;
         }
@@ -470,7 +470,7 @@ internal sealed class AudioClipLibrary
         _retired.Add(new RetiredClip
         {
             Clip = clip,
-            NotBefore = double.IsFinite(now) ? now + 0.5 : double.PositiveInfinity,
+            NotBefore = double.IsFinite(now) ? now + AudioRecoveryPolicy.RetiredGraceSeconds : double.PositiveInfinity,
         });
     }
 

@@ -276,7 +276,7 @@ namespace SelroTra.ReviveVoice
                 // events do not stutter the line.
                 if (FallRestartPolicy.ShouldKeepExisting(hasSource: true, IsFinished(existing, now), elapsedSinceStart: elapsed))
                 {
-                    LogInfo($"[FALL] started; player={playerName}; targetLookup={target}; action=keep-current-clip; reason=restart-guard; since-start={elapsed:0.000}s; guard={0.25:0.00}s.");
+                    LogInfo($"[FALL] started; player={playerName}; targetLookup={target}; action=keep-current-clip; reason=restart-guard; since-start={elapsed:0.000}s; guard={FallRestartPolicy.RestartGuardSeconds:0.00}s.");
                     return SourceStart.Kept;
                 }
                 // The previous source stays playing until the new one has started and is stored.
@@ -484,7 +484,7 @@ namespace SelroTra.ReviveVoice
                 // strictly between 0 and length minus 0.05. For a 2.0 s clip that is not playing,
                 // time 1.2 returns true and time 1.96 returns false, so a source stopped near its
                 // end releases the clip.
-                return source.time > 0f && source.time < length - 0.05;
+                return source.time > 0f && source.time < length - ClipPlaybackPolicy.EndToleranceSeconds;
             }
             catch (Exception)
             {

@@ -16,11 +16,11 @@ internal static class FallLandingEvidence
             return "warp-landing";
         }
         // Only the exact state values tested here pass; anything else is rejected.
-        if (state.Current != 0) {
+        if (state.Current != PlocState.Stand) {
             return "exit-not-stand";
         }
-        if (state.Last != 4
-            && state.Last != 3) {
+        if (state.Last != PlocState.Fall
+            && state.Last != PlocState.Jump) {
             return "exit-last-unexpected";
         }
         return null;

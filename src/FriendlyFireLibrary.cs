@@ -400,7 +400,7 @@ namespace SelroTra.ReviveVoice
                         _orphans.Add(new RetiredClip
                         {
                             Clip = clip,
-                            NotBefore = double.IsFinite(now) ? now + 0.5 : double.PositiveInfinity
+                            NotBefore = double.IsFinite(now) ? now + AudioRecoveryPolicy.RetiredGraceSeconds : double.PositiveInfinity
                         });
                     }
 
@@ -430,7 +430,7 @@ namespace SelroTra.ReviveVoice
 
             _lastOrphanReport = "orphans-full";
             _log?.LogWarning(
-                $"[AUDIO] friendly-fire orphan queue is full ({32}); the replaced clip is kept alive rather than destroyed while a line may still play it.");
+                $"[AUDIO] friendly-fire orphan queue is full ({AudioRecoveryPolicy.MaxOrphanClips}); the replaced clip is kept alive rather than destroyed while a line may still play it.");
         }
 
         private void ReleaseOrphans(double now)

@@ -67,7 +67,7 @@ internal static class FriendlyFireApiPatch
             catch (Exception) { }
 
             // The API path has no packed value, so -1 marks the raw amount as unknown.
-            FriendlyFireGate.Note("api", attacker, victim, __0, -1);
+            FriendlyFireGate.Note(FriendlyFirePolicy.EntryApi, attacker, victim, __0, -1);
         }
         catch (Exception e)
         {
@@ -161,7 +161,7 @@ internal static class FriendlyFireLimbApiPatch
 
             // "api-limb" marks the amount as advisory, so a zero or negative __0 alone does not
             // rule the hit out.
-            FriendlyFireGate.Note("api-limb", attacker, victim, __0, -1);
+            FriendlyFireGate.Note(FriendlyFirePolicy.EntryApiLimb, attacker, victim, __0, -1);
         }
         catch (Exception e)
         {
@@ -196,7 +196,7 @@ internal static class FriendlyFireBulletPacketPatch
     {
         try
         {
-            FriendlyFireGate.NotePacket("packet-bullet", __instance, __0.source, __0.damage);
+            FriendlyFireGate.NotePacket(FriendlyFirePolicy.EntryPacketBullet, __instance, __0.source, __0.damage);
         }
         catch (Exception e)
         {
@@ -229,7 +229,7 @@ internal static class FriendlyFireMeleePacketPatch
     {
         try
         {
-            FriendlyFireGate.NotePacket("packet-melee", __instance, __0.source, __0.damage);
+            FriendlyFireGate.NotePacket(FriendlyFirePolicy.EntryPacketMelee, __instance, __0.source, __0.damage);
         }
         catch (Exception e)
         {
@@ -262,7 +262,7 @@ internal static class FriendlyFireFirePacketPatch
     {
         try
         {
-            FriendlyFireGate.NotePacket("packet-fire", __instance, __0.source, __0.damage);
+            FriendlyFireGate.NotePacket(FriendlyFirePolicy.EntryPacketFire, __instance, __0.source, __0.damage);
         }
         catch (Exception e)
         {
@@ -295,7 +295,7 @@ internal static class FriendlyFirePushPacketPatch
     {
         try
         {
-            FriendlyFireGate.NotePacket("packet-push", __instance, __0.source, __0.damage);
+            FriendlyFireGate.NotePacket(FriendlyFirePolicy.EntryPacketPush, __instance, __0.source, __0.damage);
         }
         catch (Exception e)
         {

@@ -60,7 +60,7 @@ internal static partial class ReviveAudioAsset
             }
             // Only format 1 (PCM), mono, 16-bit, 8–48 kHz, with a non-empty even-length data chunk
             // is accepted.
-            if (format != 1 || channels != 1 || sampleRate < 8000 || sampleRate > 48000 || bits != 16
+            if (format != 1 || channels != 1 || sampleRate < WavHeader.MinSampleRate || sampleRate > WavHeader.MaxSampleRate || bits != 16
                 || dataOffset < 0 || dataSize <= 0 || (dataSize & 1) != 0)
                 throw new InvalidDataException("Revive voice must be mono PCM16 at 8–48 kHz.");
 
