@@ -15,9 +15,9 @@ using UnityEngine;
 namespace SelroTra.ReviveVoice;
 
 [BepInPlugin(
-    "SelroTra.ReviveVoice",
-    "ReviveVoice",
-    "1.0.37")]
+    PluginInfo.Guid,
+    PluginInfo.Name,
+    PluginInfo.Version)]
 public sealed class Plugin : BasePlugin
 {
     /// <summary>
@@ -197,7 +197,7 @@ public sealed class Plugin : BasePlugin
         // type registered in Il2Cpp.
         ClassInjector.RegisterTypeInIl2Cpp<ReviveAudioHost>();
 
-        var harmony = new Harmony("SelroTra.ReviveVoice");
+        var harmony = new Harmony(PluginInfo.Guid);
         // PatchAll applies every Harmony patch class in this assembly. The receipt calls below
         // only log what ended up attached and patch nothing.
         harmony.PatchAll(typeof(Plugin).Assembly);
@@ -270,7 +270,7 @@ public sealed class Plugin : BasePlugin
         }
 
         Log.LogInfo(
-        $"ReviveVoice 1.0.37 loaded; cues={Clips.Describe()}; " +
+        $"ReviveVoice {PluginInfo.Version} loaded; cues={Clips.Describe()}; " +
         $"rescue enabled={RescueEnabled.Value}; downed enabled={DownedVoiceEnabled.Value}; " +
         $"fall enabled={FallEnabled.Value}; friendly fire enabled={FriendlyFireEnabled.Value}; " +
         $"friendly-fire lines={Clips.FriendlyFire?.Count ?? 0}; " +
@@ -397,6 +397,6 @@ public sealed class Plugin : BasePlugin
         // With no patch info, both counts log as 0.
         var pre = info?.Prefixes.Count ?? 0;
         var post = info?.Postfixes.Count ?? 0;
-        Log.LogInfo($"[PATCH] {label}: pre={pre},post={post}; owner=SelroTra.ReviveVoice.");
+        Log.LogInfo($"[PATCH] {label}: pre={pre},post={post}; owner={PluginInfo.Guid}.");
     }
 }
