@@ -14,7 +14,7 @@ internal static class FallCueGate
     private static readonly PerKeyRateLimit HitLog = new PerKeyRateLimit(HitLogSeconds);
     internal static readonly FallCueLedger Ledger = new FallCueLedger();
     private static readonly FallDamageCallScope DamageCalls = new FallDamageCallScope();
-    private static readonly FallGruntClaim Gruntclaims = new FallGruntClaim();
+    private static readonly FallGruntClaim GruntClaims = new FallGruntClaim();
     private static readonly FallExitDamageScope ExitDamage = new FallExitDamageScope();
     private static bool _observedInLevel;
     private static bool _exitCuePosted;
@@ -51,7 +51,7 @@ internal static class FallCueGate
     {
         Ledger.NoteDowned(targetLookup, Now());
         // A fresh downed interval revokes every pending grunt claim.
-        Gruntclaims.RevokeAll();
+        GruntClaims.RevokeAll();
     }
     internal static void NoteRecoveredState(ulong targetLookup) =>
         Ledger.NoteRecovered(targetLookup);
@@ -126,7 +126,7 @@ internal static class FallCueGate
     {
         try
         {
-            if (player != null) Gruntclaims.Revoke(player.PlayerSlotIndex);
+            if (player != null) GruntClaims.Revoke(player.PlayerSlotIndex);
         }
         catch { }
     }
@@ -163,13 +163,13 @@ internal static class FallCueGate
     internal static void NoteExitEvidence(FallExitState state, bool jumpInstance) =>
         ExitDamage.NoteExitEvidence(state, jumpInstance);
 
-    internal static void ClearGruntClaims() => Gruntclaims.Clear();
+    internal static void ClearGruntClaims() => GruntClaims.Clear();
 
     internal static bool TryConsumeGruntClaim(int playerSlot) =>
-        Gruntclaims.TryConsume(playerSlot, Now());
+        GruntClaims.TryConsume(playerSlot, Now());
 
     internal static string DescribeGruntClaim(int playerSlot) =>
-        Gruntclaims.Describe(playerSlot, Now());
+        GruntClaims.Describe(playerSlot, Now());
 
     /// <summary>
     /// Claims the game's grunt ahead of time, but only when everything a voiced landing needs
@@ -191,7 +191,7 @@ internal static class FallCueGate
             if (!localPlayer) return;
             double now = Now();
             if (!Ledger.WouldAcceptCue(targetLookup, now, jumpInstance, exitState)) return;
-            Gruntclaims.Arm(slot, now);
+            GruntClaims.Arm(slot, now);
             // Marks the exit as voiced, so DropExitScope keeps this claim when the exit scope
             // closes.
             _exitCuePosted = true;
@@ -222,7 +222,7 @@ internal static class FallCueGate
                 return;
             }
             if (slot < 0) return;
-            Gruntclaims.Arm(slot, Now());
+            GruntClaims.Arm(slot, Now());
             _exitSlot = slot;
             _exitCuePosted = true;
         }
@@ -298,7 +298,7 @@ internal static class FallCueGate
         ExitDamage.Drop();
         // A claim armed during this exit is revoked unless a cue was posted for it. The game's
         // grunt is held back only for a landing that was voiced.
-        if (!_exitCuePosted) Gruntclaims.Revoke(_exitSlot);
+        if (!_exitCuePosted) GruntClaims.Revoke(_exitSlot);
     }
 
     /// <summary>
@@ -379,7 +379,7 @@ internal static class FallCueGate
                     && FallLandingEvidence.RejectReason(in exitState) == null
                     && AudioRuntime.IsFallSourceLive(targetLookup))
                 {
-                    bool renewed = Gruntclaims.Renew(player.PlayerSlotIndex, now);
+                    bool renewed = GruntClaims.Renew(player.PlayerSlotIndex, now);
                     NoteCuePosted();
                     SafeLog.Info($"[FALL] voiced landing exit; slot={player.PlayerSlotIndex}; claimRenewed={renewed}; {DescribeGruntClaim(player.PlayerSlotIndex)}.");
                 }

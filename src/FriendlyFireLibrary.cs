@@ -698,8 +698,8 @@ namespace SelroTra.ReviveVoice
         {
             // A config entry that is null counts as enabled.
             bool mod = Plugin.Enabled == null || Plugin.Enabled.Value;
-            bool catalog = Plugin.FriendlyFireEnabled == null || Plugin.FriendlyFireEnabled.Value;
-            return AudioGatePolicy.CanPlay(mod, catalog);
+            bool friendlyFire = Plugin.FriendlyFireEnabled == null || Plugin.FriendlyFireEnabled.Value;
+            return AudioGatePolicy.CanPlay(mod, friendlyFire);
         }
 
         private bool SignatureChanged(string resolved)

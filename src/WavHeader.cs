@@ -36,7 +36,7 @@ internal static class WavHeader
             return false;
         }
 
-        int format_tag = 0;
+        int formatTag = 0;
         int channels = 0;
         int sampleRate = 0;
         int bits = 0;
@@ -67,7 +67,7 @@ internal static class WavHeader
                     error = "the WAV fmt chunk is incomplete";
                     return false;
                 }
-                format_tag = BitConverter.ToUInt16(wav, start);
+                formatTag = BitConverter.ToUInt16(wav, start);
                 channels = BitConverter.ToUInt16(wav, start + 2);
                 sampleRate = BitConverter.ToInt32(wav, start + 4);
                 bits = BitConverter.ToUInt16(wav, start + 14);
@@ -89,10 +89,10 @@ internal static class WavHeader
             position = (int)next;
         }
 
-        if (format_tag != 1 || channels != 1 || sampleRate < MinSampleRate ||
+        if (formatTag != 1 || channels != 1 || sampleRate < MinSampleRate ||
             sampleRate > MaxSampleRate || bits != 16)
         {
-            error = $"the WAV must be mono PCM16 at 8-48 kHz (format={format_tag}, " +
+            error = $"the WAV must be mono PCM16 at 8-48 kHz (format={formatTag}, " +
                     $"channels={channels}, rate={sampleRate}, bits={bits})";
             return false;
         }
@@ -105,7 +105,7 @@ internal static class WavHeader
 
         format = new WavFormat
         {
-            Format = format_tag,
+            Format = formatTag,
             Channels = channels,
             SampleRate = sampleRate,
             BitsPerSample = bits,
