@@ -253,11 +253,10 @@ internal static class PlayerFallExitPatch
         bool damageObserved = FallCueGate.ReadExitDamage(owner);
         try
         {
-            var instance = __instance;
             double landingY = 0;
             bool landingYKnown = false;
             bool jumpInstance = false;
-            if (instance != null)
+            if (__instance != null)
             {
                 try
                 {
@@ -281,7 +280,7 @@ internal static class PlayerFallExitPatch
                             + ex.GetType().Name + ": " + ex.Message + ".");
                     }
                 }
-                jumpInstance = FallLocomotionTargets.IsJumpInstance(instance);
+                jumpInstance = FallLocomotionTargets.IsJumpInstance(__instance);
             }
             FallCueGate.OnFallExit(owner, landingY, landingYKnown, jumpInstance, damageObserved, __state);
         }

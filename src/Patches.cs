@@ -361,8 +361,7 @@ internal static class DownedDialogueSuppressPatch
 
             // Cleared in place on the instance, so the native CommonEnter finds nothing to play. A
             // null table is left alone.
-            var table = __instance.m_downedDialogEvents;
-            table?.Clear();
+            __instance.m_downedDialogEvents?.Clear();
         }
         catch (Exception ex)
         {
